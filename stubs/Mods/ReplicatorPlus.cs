@@ -25,7 +25,8 @@ namespace DSPReplicatorPlus
             forge.tasks.InsertRange(0, added);
         }
 
-        public static void onClickEndMax() { mechaForgeAddTask(Replicator.mechaForge.PredictTaskCount(Replicator.selectedRecipe.ID, 99, false)); }
-        public static void onClickHeadMax() { mechaForgeAddTaskHead(Replicator.mechaForge.PredictTaskCount(Replicator.selectedRecipe.ID, 99, false)); }
+        /// <summary>Queues as many of the selected recipe as the package pays for, at most 99; nothing without a recipe.</summary>
+        public static void onClickEndMax() { if (Replicator.selectedRecipe != null) mechaForgeAddTask(Replicator.mechaForge.PredictTaskCount(Replicator.selectedRecipe.ID, 99, false)); }
+        public static void onClickHeadMax() { if (Replicator.selectedRecipe != null) mechaForgeAddTaskHead(Replicator.mechaForge.PredictTaskCount(Replicator.selectedRecipe.ID, 99, false)); }
     }
 }
