@@ -86,18 +86,22 @@ public class UIStarDetail
 {
     public StarData star;
     public Text nameText = new Text();
+    /// <summary>The observe level the view was last drawn at (-1 without history).</summary>
+    public int drawnAtLevel;
 
-    public void OnStarDataSet() { nameText.text = star.displayName; }
-    void RefreshDynamicProperties() { nameText.text = star.displayName + " (" + star.planets.Length + ")"; }
+    public void OnStarDataSet() { drawnAtLevel = GameMain.history?.universeObserveLevel ?? -1; nameText.text = star.displayName; }
+    void RefreshDynamicProperties() { drawnAtLevel = GameMain.history?.universeObserveLevel ?? -1; nameText.text = star.displayName + " (" + star.planets.Length + ")"; }
 }
 
 public class UIPlanetDetail
 {
     public PlanetData planet;
     public Text nameText = new Text();
+    /// <summary>The observe level the view was last drawn at (-1 without history).</summary>
+    public int drawnAtLevel;
 
-    public void OnPlanetDataSet() { nameText.text = planet.displayName; }
-    void RefreshDynamicProperties() { nameText.text = planet.displayName + " " + planet.type; }
+    public void OnPlanetDataSet() { drawnAtLevel = GameMain.history?.universeObserveLevel ?? -1; nameText.text = planet.displayName; }
+    void RefreshDynamicProperties() { drawnAtLevel = GameMain.history?.universeObserveLevel ?? -1; nameText.text = planet.displayName + " " + planet.type; }
 }
 
 public class UIStarmapStar
@@ -109,9 +113,11 @@ public class UIStarmap
 {
     public StarData focusStar;
     public UIStarmapStar[] starUIs = new UIStarmapStar[0];
+    /// <summary>The observe level the map was last drawn at (-1 without history).</summary>
+    public int drawnAtLevel;
 
-    public void OnStarClick(UIStarmapStar star) { focusStar = star.star; }
-    void OnCursorFunction2Click(int obj) { focusStar = starUIs[obj].star; }
+    public void OnStarClick(UIStarmapStar star) { drawnAtLevel = GameMain.history?.universeObserveLevel ?? -1; focusStar = star.star; }
+    void OnCursorFunction2Click(int obj) { drawnAtLevel = GameMain.history?.universeObserveLevel ?? -1; focusStar = starUIs[obj].star; }
 }
 
 public class UIBuildMenu

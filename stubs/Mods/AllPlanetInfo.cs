@@ -1,5 +1,6 @@
-// Stand-in for the AllPlanetInfo add-on (not served): its plug-in and its Hook pair on the star
-// detail view, applied in Awake as in the game; the pair raises the observe level for the view.
+// Stand-in for the AllPlanetInfo add-on (not served): its plug-in and its Hook pair on the star and
+// planet detail views and the starmap clicks that open them, applied in Awake as in the game; the
+// pair raises the observe level for the view.
 using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
@@ -11,9 +12,13 @@ namespace DSPAllPlanetInfo
     {
         void Awake()
         {
-            new Harmony("Appun.DSP.plugin.AllPlanetInfo").Patch(AccessTools.Method(typeof(UIStarDetail), nameof(UIStarDetail.OnStarDataSet)),
-                prefix: new HarmonyMethod(typeof(Hook), nameof(Hook.UIStarDetail_Prefix)),
-                postfix: new HarmonyMethod(typeof(Hook), nameof(Hook.UIStarDetail_Postfix)));
+            var harmony = new Harmony("Appun.DSP.plugin.AllPlanetInfo");
+            foreach (var view in new[] { (typeof(UIStarDetail), "OnStarDataSet"), (typeof(UIStarDetail), "RefreshDynamicProperties"),
+                (typeof(UIPlanetDetail), "OnPlanetDataSet"), (typeof(UIPlanetDetail), "RefreshDynamicProperties"),
+                (typeof(UIStarmap), "OnCursorFunction2Click"), (typeof(UIStarmap), "OnStarClick") })
+                harmony.Patch(AccessTools.Method(view.Item1, view.Item2),
+                    prefix: new HarmonyMethod(typeof(Hook), nameof(Hook.UIStarDetail_Prefix)),
+                    postfix: new HarmonyMethod(typeof(Hook), nameof(Hook.UIStarDetail_Postfix)));
         }
     }
 
