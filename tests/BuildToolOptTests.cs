@@ -1,5 +1,6 @@
 using System;
 using BuildToolOpt;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -24,15 +25,24 @@ namespace ModsPatch.Tests
 
         static int Held(GameData data, int itemId) => data.mainPlayer.package.GetItemCount(itemId);
 
+        static Action takeBacks;
+        static void Midway() => takeBacks();
+
         [Fact]
         public void ReplaceStationTakesBackOnlyTheReplacedStationAndResetsTheFlags()
         {
             GameData data = World.New();
             PlanetTransport transport = data.factories[0].transport;
             StationComponent replaced = Station(transport, 1), neighbour = Station(transport, 2);
-            StationComponent elsewhere = Station(new PlanetFactory(data, new PlanetData { id = 102 }, 1).transport, 1);
-            ReplaceStationLogic.ReplaceStation(Tool(data), 1);
-            // Emptied without a refund, then loaded back.
+            PlanetTransport other = new PlanetFactory(data, new PlanetData { id = 102 }, 1).transport;
+            StationComponent elsewhere = Station(other, 1);
+            // Midway, the game takes back the neighbour and the same id on another planet too.
+            takeBacks = () => { ReplaceStationLogic.TakeBackItems_Station(transport, 2, true); ReplaceStationLogic.TakeBackItems_Station(other, 1, true); };
+            var harmony = new Harmony("tests.midway");
+            harmony.Patch(AccessTools.Method(typeof(ReplaceStationLogic), nameof(ReplaceStationLogic.LoadState)), prefix: new HarmonyMethod(typeof(BuildToolOptTests), nameof(Midway)) { priority = Priority.First });
+            try { ReplaceStationLogic.ReplaceStation(Tool(data), 1); }
+            finally { harmony.UnpatchAll("tests.midway"); }
+            // Emptied without a refund, then loaded back; the others are left as they are.
             foreach (StationComponent s in new[] { replaced, neighbour, elsewhere }) AssertStocked(s);
             Assert.Equal((0, 0, 0, 0), (Held(data, 1101), Held(data, 5001), Held(data, 5002), Held(data, 1210)));
             Assert.False(ReplaceStationLogic.IsReplacing || ReplaceStationLogic.ReplacingGhost);
