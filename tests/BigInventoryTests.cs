@@ -9,14 +9,6 @@ namespace ModsPatch.Tests
 {
     public class BigInventoryTests
     {
-        static Player Player(int columns, int size)
-        {
-            Player player = World.New().mainPlayer;
-            player.packageColCount = columns;
-            player.package = new StorageComponent(size);
-            return player;
-        }
-
         static void Config(int? columns, int? rows, int? delivery)
         {
             AddOn.colCount = columns is int c ? new ConfigEntry<int>(c) : null;
@@ -39,11 +31,11 @@ namespace ModsPatch.Tests
         [Fact]
         public void NewGameAndLoadPlanTheInventoryFromConfig()
         {
-            Player player = Player(10, 100);
+            Player player = World.Player(10, 100);
             player.SetForNewGame();
             Assert.Equal((16, 224, 5), (player.packageColCount, player.package.size, player.deliveryPackage.colCount));
 
-            player = Player(10, 100);
+            player = World.Player(10, 100);
             player.deliveryPackage.colCount = 3;
             Config(20, 12, 2);
             try
@@ -61,7 +53,7 @@ namespace ModsPatch.Tests
         [Fact]
         public void NarrowerScreenReLaysOutAndCutOffIsRefused()
         {
-            Player player = Player(10, 100);
+            Player player = World.Player(10, 100);
             // 20 columns beside 5 delivery columns, 14 rows.
             ScreenLimits.OverrideUnitsWidth = 344 + 20 * 50;
             ScreenLimits.OverrideUnitsHeight = 152 + 14 * 50;
@@ -85,7 +77,7 @@ namespace ModsPatch.Tests
         [InlineData(7, 100)]
         public void TechUnlocksRunAndResizeOnlyForPackageTechs(int func, int size)
         {
-            Player player = Player(10, 100);
+            Player player = World.Player(10, 100);
             // The game's unlock of 5 adds five rows: 15 rows then stay, at 16 columns.
             GameMain.history.UnlockTechFunction(func, 5, 1);
             Assert.Equal(size, player.package.size);

@@ -12,14 +12,6 @@ namespace ModsPatch.Tests
 {
     public class MultifunctionTests
     {
-        static Player Package(int columns, int size)
-        {
-            Player player = World.New().mainPlayer;
-            player.packageColCount = columns;
-            player.package = new StorageComponent(size);
-            return player;
-        }
-
         static void Resize(Player player, int rows, int columns, bool add, int expectColumns, int expectSize)
         {
             PlayerModify.OperatePackageSize(player, rows, columns, add);
@@ -29,7 +21,7 @@ namespace ModsPatch.Tests
         [Fact]
         public void PackageResizeKeepsRowAndColumnAndRefusesCuttingOff()
         {
-            Player player = Package(10, 100);
+            Player player = World.Player(10, 100);
             World.Put(player.package, 25, 1101, 7);
             player.package.grids[99].filter = 1102;
             Resize(player, 2, 2, true, 12, 144);
@@ -50,7 +42,7 @@ namespace ModsPatch.Tests
         [Fact]
         public void GrowthIsCappedByOurScreenLimits()
         {
-            Player player = Package(10, 100);
+            Player player = World.Player(10, 100);
             // 11 columns; 8 rows, fewer than the package has already.
             ScreenLimits.OverrideUnitsWidth = 88 + 11 * 50;
             ScreenLimits.OverrideUnitsHeight = 126 + 8 * 50;
@@ -69,9 +61,9 @@ namespace ModsPatch.Tests
             ScreenLimits.Active = false;
             try
             {
-                Resize(Package(10, 100), 30, 5, true, 15, 600);
+                Resize(World.Player(10, 100), 30, 5, true, 15, 600);
                 DefineAddOnScreenLimits(12, 11);
-                Resize(Package(10, 100), 5, 5, true, 12, 132);
+                Resize(World.Player(10, 100), 5, 5, true, 12, 132);
             }
             finally { ScreenLimits.Active = true; }
         }

@@ -23,6 +23,15 @@ namespace ModsPatch.Tests
             return data;
         }
 
+        /// <summary>A fresh game whose player has an empty package of the given columns and size.</summary>
+        internal static Player Player(int columns, int size)
+        {
+            Player player = New().mainPlayer;
+            player.packageColCount = columns;
+            player.package = new StorageComponent(size);
+            return player;
+        }
+
         /// <summary>Puts count of the item into one slot of a package.</summary>
         internal static void Put(StorageComponent package, int slot, int itemId, int count)
         {
