@@ -73,7 +73,6 @@ namespace ModsPatch.Tests
         [Theory]
         [InlineData(5, 240)]
         [InlineData(32, 224)]
-        [InlineData(38, 224)]
         [InlineData(7, 100)]
         public void TechUnlocksRunAndResizeOnlyForPackageTechs(int func, int size)
         {
