@@ -1,4 +1,3 @@
-using HarmonyLib;
 using LSTMMod;
 using UnityEngine;
 using Xunit;
@@ -47,7 +46,7 @@ namespace ModsPatch.Tests
         {
             Stations();
             var window = new UILogWindow();
-            AccessTools.Field(typeof(UILogWindow), "menuTarget").SetValue(window, Item(fromDemand));
+            window.OnItemRightClick(Item(fromDemand));
             window.OnMenuSelect(option);
             Assert.Equal(gid, window.targetStationGid);
         }

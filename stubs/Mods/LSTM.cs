@@ -35,6 +35,9 @@ namespace LSTMMod
         public Text planetText = new Text(), stationText = new Text();
         UILogListItem menuTarget;
 
+        /// <summary>A right click on a log line opens the filter menu for it.</summary>
+        public void OnItemRightClick(UILogListItem item) { menuTarget = item; }
+
         /// <summary>A menu entry on a log line: 4 filters by its demand station, 5 by its supply station.</summary>
         public void OnMenuSelect(int obj)
         {
