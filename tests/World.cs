@@ -12,7 +12,6 @@ namespace ModsPatch.Tests
             star.planets = new[] { planet };
             var data = new GameData { galaxy = new GalaxyData { stars = new[] { star } }, history = new GameHistoryData(), localPlanet = planet };
             data.factories = new[] { new PlanetFactory(data, planet, 0) };
-            data.factoryCount = 1;
             data.mainPlayer = new Player { factory = data.factories[0], planetData = planet };
             GameMain.data = data;
             UIRoot.instance = new UIRoot();

@@ -21,7 +21,6 @@ public class GameData
     public GalaxyData galaxy;
     public PlanetData localPlanet;
     public PlanetFactory[] factories = new PlanetFactory[0];
-    public int factoryCount;
     public SpaceSector spaceSector = new SpaceSector();
     public GalacticTransport galacticTransport = new GalacticTransport();
     public DysonSphere[] dysonSpheres = new DysonSphere[0];
@@ -109,9 +108,8 @@ public class Player
 
     public int GetPackageColumnCount() => packageColCount;
 
-    /// <summary>Tells the inventory views that the package or the delivery package changed size.</summary>
-    public void OnPackageSizeChange() { packageSizeChanges++; }
-    public int packageSizeChanges;
+    /// <summary>Tells the inventory views that the package or the delivery package changed size; none listen here.</summary>
+    public void OnPackageSizeChange() { }
 
     /// <summary>Reads the saved package: its column count, size and each slot.</summary>
     public void Import(System.IO.BinaryReader r)
@@ -135,9 +133,8 @@ public class Player
 
 public class Mecha
 {
-    public double coreEnergy, coreEnergyCap = 1e9;
+    public double coreEnergy;
     public Vector3 skillCastRightL;
-    public double[] energyChanges = new double[32];
 
     /// <summary>Takes what energy the core has towards the request; ratio is the share it could give.</summary>
     public void QueryEnergy(double energy, out double energyGet, out float ratio)
@@ -146,19 +143,19 @@ public class Mecha
         ratio = energy > 0 ? (float)(energyGet / energy) : 1f;
     }
 
-    public void MarkEnergyChange(int func, double change) { energyChanges[func] += change; }
+    /// <summary>Feeds the energy statistics, which this stand-in does not keep.</summary>
+    public void MarkEnergyChange(int func, double change) { }
 }
 
 public class StorageComponent
 {
     public struct GRID
     {
-        public int itemId, filter, count, stackSize, inc;
+        public int itemId, filter, count, inc;
     }
 
     public int size;
     public GRID[] grids;
-    public int changes, sizeChanges;
 
     public StorageComponent(int size)
     {
@@ -212,9 +209,10 @@ public class StorageComponent
         NotifyStorageSizeChange();
     }
 
+    // The package's cached flags and its listeners (the UI) are not stood in for.
     public void ResetOptimizationFlags() { }
-    public void NotifyStorageChange() { changes++; }
-    public void NotifyStorageSizeChange() { sizeChanges++; }
+    public void NotifyStorageChange() { }
+    public void NotifyStorageSizeChange() { }
 }
 
 public class DeliveryPackage
@@ -223,7 +221,7 @@ public class DeliveryPackage
 
     public struct GRID
     {
-        public int itemId, count, inc, recycleCount;
+        public int itemId, count, inc;
     }
 
     public bool unlocked;

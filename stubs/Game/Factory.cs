@@ -318,6 +318,5 @@ public struct SkillTarget
 
 public struct CombatStat
 {
-    public int id, hp;
     public SkillTarget lastCaster;
 }

@@ -31,9 +31,8 @@ public class MechaForge
 {
     public Player player;
     public List<ForgeTask> tasks = new List<ForgeTask>();
-    public int extraCalculations;
-
-    public void CalculateExtra() { extraCalculations++; }
+    /// <summary>Recounts the tasks' surplus output, which this stand-in does not keep.</summary>
+    public void CalculateExtra() { }
 
     /// <summary>How many times the package can pay for the recipe, at most maxShowing.</summary>
     public int PredictTaskCount(int recipeId, int maxShowing, bool ignoreTasks)
