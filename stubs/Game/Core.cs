@@ -190,6 +190,19 @@ public class StorageComponent
         return taken;
     }
 
+    /// <summary>Adds the items to the slot already holding the item, else to the first empty one; false when there is none.</summary>
+    public bool AddItem(int itemId, int count, int inc)
+    {
+        int slot = Array.FindIndex(grids, g => g.itemId == itemId);
+        if (slot < 0) slot = Array.FindIndex(grids, g => g.itemId == 0 && g.filter == 0);
+        if (slot < 0) return false;
+        grids[slot].itemId = itemId;
+        grids[slot].count += count;
+        grids[slot].inc += inc;
+        NotifyStorageChange();
+        return true;
+    }
+
     /// <summary>Grows the package to newSize slots; a smaller size is ignored.</summary>
     public void SetSize(int newSize)
     {

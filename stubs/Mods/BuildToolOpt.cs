@@ -75,14 +75,7 @@ namespace BuildToolOpt
         /// <summary>Gives the items back to the main player's package, into its first matching or empty slot.</summary>
         public static void RefundItem(int itemId, int count, int inc, int entityId)
         {
-            if (itemId <= 0 || count <= 0) return;
-            StorageComponent package = GameMain.mainPlayer.package;
-            int slot = Array.FindIndex(package.grids, g => g.itemId == itemId);
-            if (slot < 0) slot = Array.FindIndex(package.grids, g => g.itemId == 0);
-            if (slot < 0) return;
-            package.grids[slot].itemId = itemId;
-            package.grids[slot].count += count;
-            package.grids[slot].inc += inc;
+            if (itemId > 0 && count > 0) GameMain.mainPlayer.package.AddItem(itemId, count, inc);
         }
 
         public static int GetOverlapStationEntityId(BuildTool_Click tool)

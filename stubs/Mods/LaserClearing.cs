@@ -69,15 +69,8 @@ namespace LaserClearing
         /// <summary>Puts the plant's mining items into the player's package.</summary>
         public static void GetVegLoot(PlanetFactory factory, ref VegeData vege, VegeProto proto)
         {
-            StorageComponent package = factory.gameData.mainPlayer.package;
             for (int i = 0; i < proto.MiningItem.Length; i++)
-                for (int slot = 0; slot < package.size; slot++)
-                    if (package.grids[slot].itemId == proto.MiningItem[i] || package.grids[slot].itemId == 0)
-                    {
-                        package.grids[slot].itemId = proto.MiningItem[i];
-                        package.grids[slot].count += proto.MiningCount.Length > i ? proto.MiningCount[i] : 1;
-                        break;
-                    }
+                factory.gameData.mainPlayer.package.AddItem(proto.MiningItem[i], proto.MiningCount.Length > i ? proto.MiningCount[i] : 1, 0);
         }
     }
 
