@@ -40,8 +40,8 @@ namespace ModsPatch.Tests
         [Theory]
         [InlineData(true, 4, 1)]
         [InlineData(true, 5, 2)]
-        [InlineData(false, 4, 1)]
-        [InlineData(false, 5, 2)]
+        [InlineData(false, 4, 2)]
+        [InlineData(false, 5, 1)]
         public void MenuFilterIsSwappedForSupplySideLogs(bool fromDemand, int option, int gid)
         {
             Stations();

@@ -38,11 +38,13 @@ namespace LSTMMod
         /// <summary>A right click on a log line opens the filter menu for it.</summary>
         public void OnItemRightClick(UILogListItem item) { menuTarget = item; }
 
-        /// <summary>A menu entry on a log line: 4 filters by its demand station, 5 by its supply station.</summary>
+        /// <summary>A menu entry on a log line: 4 filters by its "from" station, 5 by its "to" station.</summary>
         public void OnMenuSelect(int obj)
         {
             if (menuTarget == null) return;
-            StationComponent station = obj == 4 ? menuTarget.DemandStation() : obj == 5 ? menuTarget.SupplyStation() : null;
+            int gid = obj == 4 ? menuTarget.logData.fromStationGid : obj == 5 ? menuTarget.logData.toStationGid : 0;
+            StationComponent[] pool = GameMain.data.galacticTransport.stationPool;
+            StationComponent station = gid > 0 && gid < pool.Length ? pool[gid] : null;
             if (station == null) return;
             targetStationGid = station.gid;
             SetUpItemUI();
