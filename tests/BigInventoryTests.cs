@@ -40,12 +40,13 @@ namespace ModsPatch.Tests
             Config(20, 12, 2);
             try
             {
-                string log = Loaded.Capture(() => player.Import(new BinaryReader(Save(10, 100, 2 * 10 + 5))));
+                // A save smaller than the package the player has.
+                string log = Loaded.Capture(() => player.Import(new BinaryReader(Save(10, 60, 2 * 10 + 5))));
                 Assert.Equal((20, 240), (player.packageColCount, player.package.size));
                 Assert.Equal(5, player.package.grids[2 * 20 + 5].count);
                 // Delivery columns only grow.
                 Assert.Equal(3, player.deliveryPackage.colCount);
-                Assert.Contains("BigInventory: inventory 10x10 -> 20x12", log);
+                Assert.Contains("BigInventory: inventory 10x6 -> 20x12", log);
             }
             finally { Config(null, null, null); }
         }

@@ -115,7 +115,8 @@ public class Player
     public void Import(System.IO.BinaryReader r)
     {
         packageColCount = r.ReadInt32();
-        package.SetSize(r.ReadInt32());
+        package.size = r.ReadInt32();
+        package.grids = new StorageComponent.GRID[package.size];
         for (int i = 0; i < package.size; i++)
         {
             package.grids[i].itemId = r.ReadInt32();
