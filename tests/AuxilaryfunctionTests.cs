@@ -17,7 +17,6 @@ namespace ModsPatch.Tests
         static GameData New(bool enabled = true)
         {
             GameData data = World.New();
-            Main.player = data.mainPlayer;
             LDB.items.dataArray = new[] { new ItemProto { ID = 1803, HeatValue = 1, FuelType = 4 } };
             BuildTargetValues.Enabled.Clear();
             foreach (string name in Settings) BuildTargetValues.Enabled[name] = enabled;

@@ -9,7 +9,8 @@ namespace Auxilaryfunction
     [BepInPlugin("cn.blacksnipe.dsp.Auxilaryfunction", "Auxilaryfunction", "3.1.2")]
     public class Auxilaryfunction : BaseUnityPlugin
     {
-        public static Player player;
+        /// <summary>The player the add-on acts for: the game's main player.</summary>
+        public static Player player => GameMain.mainPlayer;
         /// <summary>The prebuild the mecha is flying to; 0 for none.</summary>
         public static int autoMoveTargetId;
 
