@@ -52,7 +52,7 @@ public class ItemProto : Proto
 
     public bool canUpgrade => Upgrades != null && Upgrades.Length > 0;
 
-    /// <summary>The neighbour in the Upgrades chain: upgrade > 0 goes up, below 0 down, if unlocked.</summary>
+    /// <summary>The neighbour in the Upgrades chain: upgrade > 0 goes up, below 0 down; itself at either end or when not in the chain.</summary>
     public ItemProto GetUpgradeItem(GameHistoryData history, int upgrade)
     {
         int at = System.Array.IndexOf(Upgrades, ID);

@@ -97,7 +97,7 @@ namespace BuildToolOpt
 
     public static class UIBlueprintComponentItem_Patch
     {
-        /// <summary>The add-on's action for a blueprint component: it selects that item for the paste tool.</summary>
+        /// <summary>The add-on's action for a blueprint component: it refreshes the inspector.</summary>
         public static Action<int> GetAction(UIBlueprintInspector inspector) => itemId => inspector.Refresh(true, false, false, false);
     }
 }
