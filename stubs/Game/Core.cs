@@ -115,8 +115,7 @@ public class Player
     public void Import(System.IO.BinaryReader r)
     {
         packageColCount = r.ReadInt32();
-        package.size = r.ReadInt32();
-        package.grids = new StorageComponent.GRID[package.size];
+        package = new StorageComponent(r.ReadInt32());
         for (int i = 0; i < package.size; i++)
         {
             package.grids[i].itemId = r.ReadInt32();
