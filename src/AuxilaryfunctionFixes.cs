@@ -234,7 +234,7 @@ public static class AuxilaryfunctionFixes
                     if (missing > 0) station.idleShipCount += Take(
                         Auxilaryfunction.Auxilaryfunction.player, 5002, missing);
                 }
-                if (warps)
+                if (warps && station.isStellar)
                 {
                     int missing = Missing(int.MaxValue, station.warperCount, 0,
                         AuxConfig.auto_supply_warp.Value);

@@ -377,8 +377,8 @@ public static class AuxilaryfunctionFixes
                     Auxilaryfunction.AuxConfig.auto_supply_ship.Value);
                 if (missing > 0) { station.idleShipCount += Take(Auxilaryfunction.Auxilaryfunction.player, 5002, missing); }
             }
-            // Here warpers are added to every station the loop reaches, stellar or not.
-            if (warpers)
+            // Warpers, like ships, go only to stellar stations, as in NewStation.
+            if (warpers && station.isStellar)
             {
                 int missing = Missing(int.MaxValue, station.warperCount, 0,
                     Auxilaryfunction.AuxConfig.auto_supply_warp.Value);

@@ -124,10 +124,10 @@ namespace ModsPatch.Tests
             LogisticsService.AddDroneShipToStation();
             LogisticsService.AddFuelToAllStar();
             Assert.Equal((10, 10), (factory.transport.dispenserPool[1].idleCourierCount, factory.transport.dispenserPool[2].idleCourierCount));
-            Assert.Equal((10, 5, 20, 10, 0, 20), (ils.idleDroneCount, ils.idleShipCount, ils.warperCount, pls.idleDroneCount, pls.idleShipCount, pls.warperCount));
+            Assert.Equal((10, 5, 20, 10, 0, 0), (ils.idleDroneCount, ils.idleShipCount, ils.warperCount, pls.idleDroneCount, pls.idleShipCount, pls.warperCount));
             PowerGeneratorComponent[] gens = factory.powerSystem.genPool;
             Assert.Equal((4, 0, 1804), (gens[burning].fuelCount, gens[otherMask].fuelCount, gens[otherFuel].fuelId));
-            Assert.Equal((83, 84, 95, 60, 97), (package.GetItemCount(5003), package.GetItemCount(5001), package.GetItemCount(5002), package.GetItemCount(1210), package.GetItemCount(1803)));
+            Assert.Equal((83, 84, 95, 80, 97), (package.GetItemCount(5003), package.GetItemCount(5001), package.GetItemCount(5002), package.GetItemCount(1210), package.GetItemCount(1803)));
         }
 
         [Fact]
