@@ -42,8 +42,8 @@ namespace ModsPatch
             // A different factory means the planet changed, so the old planet's lasers are stopped
             // before any state is reused.
             if (ownerFactory != factory) ClearAll();
-            if (!LocalLaser_Patch.CheckPlayerInventorySpace()) { ClearAll(); UI_Patch.UpdateButtonStatus(UI_Patch.ButtonStatus.Success); return false; }
-            UI_Patch.UpdateButtonStatus(UI_Patch.ButtonStatus.Fail);
+            if (!LocalLaser_Patch.CheckPlayerInventorySpace()) { ClearAll(); UI_Patch.UpdateButtonStatus(UI_Patch.ButtonStatus.Fail); return false; }
+            UI_Patch.UpdateButtonStatus(UI_Patch.ButtonStatus.Success);
             ownerFactory = factory; Mecha mecha = action.player.mecha; Vector3 beginPos = mecha.skillCastRightL;
 
             // Example: with checkIntervalTick 10, a search runs on ticks 0, 10, 20 and so on, and

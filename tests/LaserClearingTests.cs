@@ -113,9 +113,10 @@ namespace ModsPatch.Tests
             if (cause == "planet") data.mainPlayer.factory = new PlanetFactory(data, new PlanetData { id = 102 }, 1);
             if (cause == "full") for (int i = 0; i < package.size; i++) World.Put(package, i, 1101, 1);
             if (cause == "none") data.mainPlayer.factory = null;
+            Assert.Equal(UI_Patch.ButtonStatus.Success, UI_Patch.status);
             Tick(11, 12);
             Assert.Equal(new[] { 99 }, Targets());
-            if (cause == "full") Assert.Equal(UI_Patch.ButtonStatus.Success, UI_Patch.status);
+            if (cause == "full") Assert.Equal(UI_Patch.ButtonStatus.Fail, UI_Patch.status);
 
             // Its lasers and targets are forgotten: a, whose laser the game ended, is the closest plant again.
             data.mainPlayer.factory = f;
