@@ -137,9 +137,7 @@ namespace ModsPatch
                 value = (int)(ly * 10000) + star * 100 + orbit;
                 distance = $"  ({ly:F1}ly)";
             }
-            // A key already set (non-negative) is kept; only negative keys take the new value,
-            // while distanceStr is always rewritten.
-            d.distanceForSort = d.distanceForSort >= 0 ? d.distanceForSort : value;
+            d.distanceForSort = value;
             d.distanceStr = distance;
             return false;
         }

@@ -93,10 +93,10 @@ namespace ModsPatch.Tests
             Assert.Equal((25202, "  (2.5ly)"), (far.distanceForSort, far.distanceStr));
             var starOnly = Sort(new PlanetListData { starData = new StarData { id = 3 } });
             Assert.Equal((15300, "  (1.5ly)"), (starOnly.distanceForSort, starOnly.distanceStr));
-            var kept = At(203, 2, star2);
-            kept.distanceForSort = 7;
-            Sort(kept);
-            Assert.Equal((7, "  (2.5ly)"), (kept.distanceForSort, kept.distanceStr));
+            // The player's star moved: an entry already sorted takes the new distance in key and text.
+            StarDistance.Positions[1] = new Vector3(-1f, 0, 0);
+            Sort(far);
+            Assert.Equal((35202, "  (3.5ly)"), (far.distanceForSort, far.distanceStr));
             StarDistance.Positions.Clear();
         }
     }
