@@ -51,7 +51,7 @@ namespace ModsPatch
             // Instant items, or no selected recipe, return true and leave those cases to the
             // original handler.
             if (replicator.isInstantItem || replicator.selectedRecipe == null) return true;
-            add(System.Math.Min(replicator.mechaForge.PredictTaskCount(replicator.selectedRecipe.ID, MostBatches - 1, false), MostBatches));
+            add(System.Math.Min(replicator.mechaForge.PredictTaskCount(replicator.selectedRecipe.ID, MostBatches, false), MostBatches));
             return false;
         }
 

@@ -110,7 +110,7 @@ namespace ModsPatch.BigInventory
             if (!Available(out width, out height)) return "screen size unknown: native limits (columns 10-30, 400 slots)";
             // The pixel resolution is appended only when the real screen was measured.
             return Limits(width, height, deliveryColumns, columns)
-                + (OverrideUnitsWidth > 0f ? "" : Resolution());
+                + (OverrideUnitsWidth > 0f && OverrideUnitsHeight > 0f ? "" : Resolution());
         }
         static string Limits(float w, float h, int deliveryColumns, int columns)
         {
