@@ -127,14 +127,15 @@ namespace ModsPatch
             string distance = "";
             int value;
             // Sort key: 0 for the current planet, orbit + 40 when id / 100 equals the current
-            // planet's id / 100, and otherwise ly × 10000 + star × 100 + orbit. For example, 2.5
-            // ly, star 7 and orbit 3 give 25703 with the text "  (2.5ly)".
+            // planet's id / 100, and otherwise hundredths of a ly × 10000 + star × 100 + orbit, so
+            // distance sorts before star. For example, 2.5 ly, star 7 and orbit 3 give 2500703 with
+            // the text "  (2.5ly)".
             if (here == id) value = 0;
             else if (here / 100 == id / 100) value = orbit + 40;
             else
             {
                 float ly = StarDistance.DistanceFromHere(star, nearStar);
-                value = (int)(ly * 10000) + star * 100 + orbit;
+                value = (int)(ly * 100) * 10000 + star * 100 + orbit;
                 distance = $"  ({ly:F1}ly)";
             }
             d.distanceForSort = value;

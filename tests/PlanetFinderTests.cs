@@ -80,7 +80,7 @@ namespace ModsPatch.Tests
             World.New();
             StarDistance.Positions[1] = new Vector3();
             StarDistance.Positions[2] = new Vector3(2.5f, 0, 0);
-            StarDistance.Positions[3] = new Vector3(0, 1.5f, 0);
+            StarDistance.Positions[30] = new Vector3(0, 2.375f, 0);
             var star2 = new StarData { id = 2 };
             var window = new UIPlanetFinderWindow();
             PlanetListData Sort(PlanetListData d) { window.SetupDistanceForSort(d, 1); return d; }
@@ -90,13 +90,14 @@ namespace ModsPatch.Tests
             var inSystem = Sort(At(102, 1, GameMain.galaxy.stars[0]));
             Assert.Equal((41, ""), (inSystem.distanceForSort, inSystem.distanceStr));
             var far = Sort(At(203, 2, star2));
-            Assert.Equal((25202, "  (2.5ly)"), (far.distanceForSort, far.distanceStr));
-            var starOnly = Sort(new PlanetListData { starData = new StarData { id = 3 } });
-            Assert.Equal((15300, "  (1.5ly)"), (starOnly.distanceForSort, starOnly.distanceStr));
+            Assert.Equal((2500202, "  (2.5ly)"), (far.distanceForSort, far.distanceStr));
+            // A nearer star sorts first, whatever its id.
+            var starOnly = Sort(new PlanetListData { starData = new StarData { id = 30 } });
+            Assert.Equal((2373000, "  (2.4ly)"), (starOnly.distanceForSort, starOnly.distanceStr));
             // The player's star moved: an entry already sorted takes the new distance in key and text.
             StarDistance.Positions[1] = new Vector3(-1f, 0, 0);
             Sort(far);
-            Assert.Equal((35202, "  (3.5ly)"), (far.distanceForSort, far.distanceStr));
+            Assert.Equal((3500202, "  (3.5ly)"), (far.distanceForSort, far.distanceStr));
             StarDistance.Positions.Clear();
         }
     }
