@@ -59,7 +59,8 @@ namespace ModsPatch
                 && GameMain.gameTick % LocalLaser_Patch.checkIntervalTick == 0L)
             {
                 int id = ClosestPlant(factory, skillCastRightL, LocalLaser_Patch.Range);
-                if (id != 0) laserIds.Add(StartLaser(factory, id, skillCastRightL));
+                // A slot the game freed may come back with an id still listed; it is listed once.
+                if (id != 0) { int laserId = StartLaser(factory, id, skillCastRightL); if (!laserIds.Contains(laserId)) laserIds.Add(laserId); }
             }
             // Walks backwards so RemoveAt(i) never shifts an entry that has not been visited yet.
             for (int i = laserIds.Count - 1; i >= 0; i--)

@@ -51,7 +51,8 @@ namespace ModsPatch
             if (laserIds.Count < LocalLaser_Patch.maxLaserCount && GameMain.gameTick % (long)LocalLaser_Patch.checkIntervalTick == 0L)
             {
                 int targetId = ClosestPlant(factory, beginPos, LocalLaser_Patch.Range);
-                if (targetId != 0) laserIds.Add(StartLaser(factory, targetId, beginPos));
+                // A slot the game freed may come back with an id still listed; it is listed once.
+                if (targetId != 0) { int laserId = StartLaser(factory, targetId, beginPos); if (!laserIds.Contains(laserId)) laserIds.Add(laserId); }
             }
             // Walking backwards lets RemoveAt drop a rejected laser without skipping the next one.
             for (int index = laserIds.Count - 1; index >= 0; index--)

@@ -92,6 +92,20 @@ namespace ModsPatch.Tests
             Assert.Equal(new[] { capsule, bare, h }, Targets());
         }
 
+        [Fact]
+        public void ANewLaserGivenTheIdOfOneTheGameEndedIsPaidForOnce()
+        {
+            int a = Plant(1, 5);
+            Plant(1, 6);
+            Tick(0, 1);
+            // The game ends the laser on the dead plant; the next laser gets its freed slot.
+            f.RemoveVegeWithComponents(a);
+            Pool.Remove(LaserOn(a));
+            double energy = data.mainPlayer.mecha.coreEnergy;
+            Tick(10, 11);
+            Assert.Equal(energy - LocalLaser_Patch.MiningPower, data.mainPlayer.mecha.coreEnergy);
+        }
+
         [Theory]
         [InlineData("planet")]
         [InlineData("full")]
