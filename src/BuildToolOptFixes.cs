@@ -40,7 +40,7 @@ namespace ModsPatch
             if (!takeBackDrones || !ReplaceStationLogic.IsReplacing || ReplaceStationLogic.ReplacingGhost || transport != replacingTransport || stationId != replacingStationId)
                 return false;
             __2 = false;
-            StationComponent station = stationId == 0 ? (StationComponent)null : transport.GetStationComponent(stationId);
+            StationComponent station = stationId == 0 ? null : transport.GetStationComponent(stationId);
             if (station == null || station.id != stationId) return false;
             // Count and inc are zeroed rather than refunded, and only slots holding a positive
             // count of a positive item id are touched.

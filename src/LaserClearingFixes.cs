@@ -48,7 +48,7 @@ namespace ModsPatch
 
             // Example: with checkIntervalTick 10, a search runs on ticks 0, 10, 20 and so on, and
             // each search adds at most one laser while the count is below maxLaserCount.
-            if (laserIds.Count < LocalLaser_Patch.maxLaserCount && GameMain.gameTick % (long)LocalLaser_Patch.checkIntervalTick == 0L)
+            if (laserIds.Count < LocalLaser_Patch.maxLaserCount && GameMain.gameTick % LocalLaser_Patch.checkIntervalTick == 0)
             {
                 int targetId = ClosestPlant(factory, beginPos, LocalLaser_Patch.Range);
                 // A slot the game freed may come back with an id still listed; it is listed once.
@@ -113,7 +113,7 @@ namespace ModsPatch
             int hpMax = SkillSystem.HpMaxByModelIndex[veg.modelIndex], recover = SkillSystem.HpRecoverByModelIndex[veg.modelIndex];
             // Damage per tick is hpMax / tickToClear in integer division, plus recovery, plus 1.
             // Example: hpMax 300, tickToClear 60 and recover 2 give 5 + 2 + 1 = 8.
-            laser.damage = (int)((float)(hpMax / LocalLaser_Patch.tickToClear + recover) / 1f + 1f); laser.damageScale = 1f; laser.mask = ETargetTypeMask.All;
+            laser.damage = hpMax / LocalLaser_Patch.tickToClear + recover + 1; laser.damageScale = 1f; laser.mask = ETargetTypeMask.All;
             ref SkillSFXHolder sfx = ref ownerSkillSystem.audio.AddPlanetAudio(123, 0f, laser.astroId, laser.beginPos, 0); laser.sfxId = sfx.id;
             laserTargets[laser.id] = vegeId;
             return laser.id;
@@ -165,7 +165,7 @@ namespace ModsPatch
                     // Each entry keeps a type in its top bits and an id in the low 28 bits. Only
                     // type 1 entries are read as vegePool ids.
                     if (raw == 0 || raw >> 28 != 1) continue;
-                    int id = raw & (int)((1u << 28) - 1u);
+                    int id = raw & ((1 << 28) - 1);
                     if (id <= 0 || id >= vege.Length || laserTargets.ContainsValue(id)) continue;
                     // Proto 9999 is skipped unless SpaceCapsule is on. With DropOnly, plants whose
                     // proto lists no MiningItem are skipped as well.

@@ -76,7 +76,7 @@ namespace ModsPatch
                     count++;
                 }
 
-            Il.Require(count == 1, "ProductionExtraInfoCalculator factory lookup (" + count.ToString() + ")");
+            Il.Require(count == 1, "ProductionExtraInfoCalculator factory lookup (" + count + ")");
             return list;
         }
 

@@ -92,7 +92,7 @@ namespace ModsPatch
             if (groups != null)
                 for (int index = 1; index < groups.Length; index++)
                     if ((int)groups[index].type == itemId)
-                        total = Math.Min((long)int.MaxValue, total + Math.Max(0, groups[index].count));
+                        total = Math.Min(int.MaxValue, total + Math.Max(0, groups[index].count));
             __result = (int)total;
             return false;
         }
