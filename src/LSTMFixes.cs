@@ -76,7 +76,7 @@ namespace ModsPatch
             // swapped; other options and demand-side logs pass through unchanged.
             if ((obj == FilterDemandStation || obj == FilterSupplyStation)
                 && ___menuTarget?.logData != null && !___menuTarget.logData.isFromDemand)
-                obj = 9 - obj;
+                obj = FilterDemandStation + FilterSupplyStation - obj;
         }
 
         [HarmonyPatch(typeof(LSTMMod.UILogWindow), "SetUpItemUI"), HarmonyPrefix]

@@ -46,7 +46,8 @@ namespace ModsPatch
             long oldRows = (package.size + (long)oldColumns - 1) / oldColumns;
             // Columns always end within 10 to 30. For example, removing 5 from 10 gives 5, which
             // is raised back to 10.
-            long columns = Math.Max(10L, Math.Min(30L, oldColumns + (add ? columnDelta : -(long)columnDelta)));
+            long columns = Math.Max(ModsPatch.BigInventory.ScreenLimits.NativeMinColumns, Math.Min(
+                ModsPatch.BigInventory.ScreenLimits.NativeMaxColumns, oldColumns + (add ? columnDelta : -(long)columnDelta)));
             long rows = Math.Max(1L, oldRows + (add ? rowDelta : -(long)rowDelta));
 
             // Screen limits are only consulted when growing; shrinking relies on the clamps above

@@ -543,10 +543,11 @@ public static class BigInventoryFixes
         int oldColumns, int oldSize, int usedColumns, int usedRows, int deliveryColumns,
         out int columns, out int rows)
     {
-        configColumns = Clamp(configColumns, 10, 30);
-        configRows = Clamp(configRows, 1, 100);
+        configColumns = Clamp(configColumns, ModsPatch.BigInventory.ScreenLimits.NativeMinColumns,
+            ModsPatch.BigInventory.ScreenLimits.NativeMaxColumns);
+        configRows = Clamp(configRows, 1, ModsPatch.BigInventory.ScreenLimits.HardMaxRows);
         int oldRows = (oldSize - 1) / oldColumns + 1;
-        int minColumns = Math.Max(10, usedColumns);
+        int minColumns = Math.Max(ModsPatch.BigInventory.ScreenLimits.NativeMinColumns, usedColumns);
         int maxColumns = Math.Max(ModsPatch.BigInventory.ScreenLimits.MaxColumns(deliveryColumns),
             minColumns);
         int baseColumns = Clamp(oldColumns, minColumns, maxColumns);
@@ -594,7 +595,7 @@ public static class BigInventoryFixes
         return columns >= usedColumns && rows >= usedRows
             && rows <= Math.Max(ModsPatch.BigInventory.ScreenLimits.MaxRows(columns, deliveryColumns),
                 usedRows)
-            && (long)columns * rows <= Math.Max(400, oldSize);
+            && (long)columns * rows <= Math.Max(ModsPatch.BigInventory.ScreenLimits.MaxCells, oldSize);
     }
 
     /// <summary>

@@ -47,8 +47,8 @@ namespace ModsPatch.BigInventory
             // so a 3840-pixel safe width becomes (3840-16)*0.5 = 1912 units.
             float unitsPerPixel = (float)UICanvasScalerHandler.uiLayoutHeight / pixelHeight;
             Rect safe = Screen.safeArea;
-            unitsWidth = (safe.width - 16) * unitsPerPixel;
-            unitsHeight = (safe.height - 16) * unitsPerPixel;
+            unitsWidth = (safe.width - 2 * EdgePixels) * unitsPerPixel;
+            unitsHeight = (safe.height - 2 * EdgePixels) * unitsPerPixel;
             return unitsWidth > 0f && unitsHeight > 0f;
         }
         static int Clamp(int value, int min, int max)
