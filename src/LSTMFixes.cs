@@ -145,8 +145,8 @@ namespace ModsPatch
             text.text = value;
             // Moves the reset button to the right of the text: half the text's preferred width
             // plus 18. For example, a width of 100 puts it at x = 68, with y kept.
-            var right = (RectTransform)button.gameObject.transform;
-            right.anchoredPosition = new Vector2(text.preferredWidth / 2 + 18, right.anchoredPosition.y);
+            var buttonRect = (RectTransform)button.gameObject.transform;
+            buttonRect.anchoredPosition = new Vector2(text.preferredWidth / 2 + 18, buttonRect.anchoredPosition.y);
         }
     }
 }

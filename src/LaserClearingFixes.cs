@@ -68,10 +68,10 @@ namespace ModsPatch
             // same cached plant, are stopped. A slot reused by another laser is left alone.
             if (ownerSkillSystem != null && ownerFactory != null)
             {
-                var rendererPool = ownerSkillSystem.localLaserContinuous;
-                var pool = rendererPool?.buffer;
+                var laserPool = ownerSkillSystem.localLaserContinuous;
+                var pool = laserPool?.buffer;
                 if (pool != null) foreach (int laserId in laserIds)
-                    if (laserId > 0 && laserId < rendererPool.cursor && laserId < pool.Length && pool[laserId].id == laserId
+                    if (laserId > 0 && laserId < laserPool.cursor && laserId < pool.Length && pool[laserId].id == laserId
                         && pool[laserId].astroId == ownerFactory.planetId && pool[laserId].target.type == ETargetType.Vegetable
                         && laserTargets.TryGetValue(laserId, out int targetId) && pool[laserId].target.id == targetId)
                         pool[laserId].Stop(ownerSkillSystem);
@@ -89,17 +89,17 @@ namespace ModsPatch
         static void MarkCaster(ref CombatStat combatStat) { enemyKill = combatStat.lastCaster.type == ETargetType.Enemy; }
         [HarmonyPrefix][HarmonyPatch(typeof(LocalLaser_Patch), nameof(LocalLaser_Patch.KillVegeFinally_Prefix))]
         static bool KillVege(PlanetFactory __0, int id, ref bool __result) {
-            PlanetFactory planet = __0;
+            PlanetFactory factory = __0;
             // __result stays true unless the plant is handled here. It is set to false only after
             // the effect, the optional sound and loot, the collection entry and the removal are
             // done.
             __result = true;
-            if (enemyKill || !LocalLaser_Patch.Enable || planet != ownerFactory || !laserTargets.ContainsValue(id)) return false;
-            if (id <= 0 || id >= planet.vegePool.Length || planet.vegePool[id].id != id) return false;
-            ref VegeData veg = ref planet.vegePool[id];
+            if (enemyKill || !LocalLaser_Patch.Enable || factory != ownerFactory || !laserTargets.ContainsValue(id)) return false;
+            if (id <= 0 || id >= factory.vegePool.Length || factory.vegePool[id].id != id) return false;
+            ref VegeData veg = ref factory.vegePool[id];
             VegeProto proto = LDB.veges.Select(veg.protoId);
-            if (proto != null) { VFEffectEmitter.Emit(proto.MiningEffect, veg.pos, veg.rot); if (LocalLaser_Patch.EnableDestructionSFX) VFAudio.Create(proto.MiningAudio, null, veg.pos); if (LocalLaser_Patch.EnableLoot) LocalLaser_Patch.GetVegLoot(planet, ref veg, proto); }
-            planet.gameData.mainPlayer.vegetableCollection.AddVegeToPlayer(veg.protoId); planet.RemoveVegeWithComponents(id); __result = false; return false; }
+            if (proto != null) { VFEffectEmitter.Emit(proto.MiningEffect, veg.pos, veg.rot); if (LocalLaser_Patch.EnableDestructionSFX) VFAudio.Create(proto.MiningAudio, null, veg.pos); if (LocalLaser_Patch.EnableLoot) LocalLaser_Patch.GetVegLoot(factory, ref veg, proto); }
+            factory.gameData.mainPlayer.vegetableCollection.AddVegeToPlayer(veg.protoId); factory.RemoveVegeWithComponents(id); __result = false; return false; }
 
         static int StartLaser(PlanetFactory factory, int vegeId, Vector3 beginPos)
         {
@@ -122,9 +122,9 @@ namespace ModsPatch
         static bool ContinueLaser(PlanetFactory factory, int laserId, Vector3 beginPos, Mecha mecha)
         {
             if (ownerSkillSystem == null || factory != ownerFactory) return false;
-            var rendererPool = ownerSkillSystem.localLaserContinuous;
-            var pool = rendererPool?.buffer;
-            if (pool == null || laserId <= 0 || laserId >= rendererPool.cursor || laserId >= pool.Length) return false;
+            var laserPool = ownerSkillSystem.localLaserContinuous;
+            var pool = laserPool?.buffer;
+            if (pool == null || laserId <= 0 || laserId >= laserPool.cursor || laserId >= pool.Length) return false;
             ref LocalLaserContinuous laser = ref pool[laserId];
             // The laser continues only while its slot keeps this id, a vegetable target equal to
             // the cached plant, and this planet. On any mismatch it is dropped without calling

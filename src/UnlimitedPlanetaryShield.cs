@@ -141,13 +141,13 @@ namespace ModsPatch
             for (int i = 0; i < candidateCount; i++) nearest[i] = float.MaxValue;
 
             int current = 0;
-            for (int group = 0; group < slots; group++)
+            for (int slot = 0; slot < slots; slot++)
             {
                 selected[current] = true;
                 int selectedId = candidateIds[current];
-                output[group] = selectedId;
+                output[slot] = selectedId;
                 // The last slot needs no further distances.
-                if (group == slots - 1) break;
+                if (slot == slots - 1) break;
 
                 Vector4 a = buffer[selectedId].holder;
                 int best = -1;
@@ -167,8 +167,8 @@ namespace ModsPatch
                 }
                 if (best < 0)
                 {
-                    Array.Sort(output, 0, group + 1);
-                    return group + 1;
+                    Array.Sort(output, 0, slot + 1);
+                    return slot + 1;
                 }
                 current = best;
             }
